@@ -167,7 +167,7 @@ void SaveLoad()
         : $"position {t.DrawPos}, velocity {Field(t, "velocity")}, cargo {Cargo(((IThingHolder)t).GetDirectlyHeldThings())}, hit {string.Join(" ", (HashSet<int>)Field(t, "hitTargets"))}";
     foreach (var (what, stop) in new (string, Func<bool>)[] {
         ("shuttle a tick before impact", () => Find1<Skyfaller>() is Skyfaller s && s.ticksToImpact == 1),
-        ("projectile mid-slide", () => Find1<Projectile>() is Projectile p && (p.DrawPos - p.origin).magnitude > 6f) })
+        ("projectile mid-slide", () => Find1<Projectile>() is Projectile p && new Vector3(p.DrawPos.x - p.origin.x, 0f, p.DrawPos.z - p.origin.z).magnitude > 6f) })
     {
         Console.WriteLine($"\n{what}:");
         Console.WriteLine($"without a save the slide ends: {Run(StartIncident(), true)}");
@@ -191,7 +191,7 @@ void Draw()
     {
         TickManager.DoSingleTick();
         if (landed < 0 && map.listerThings.AllThings.Any(t => t is Projectile)) landed = tick;
-        if (tick is not (1 or 125 or 249) && tick != landed + 1 && tick != landed + 20) continue;
+        if (tick is not (1 or 125 or 249) && (landed < 0 || tick != landed + 1 && tick != landed + 20)) continue;
         Graphics.calls.Clear();
         map.Draw();
         Console.WriteLine($"frame at tick {tick}:");
