@@ -1,7 +1,7 @@
 /*
  * Applies every Harmony patch in the assembly at startup and links a transporter launch to its
  * later arrival, so the arriving pod approaches at a matching angle. After
- * CompLaunchable.TryLaunch, a postfix scans the current map for skyfallers not yet seen. For each
+ * CompLaunchable.TryLaunch, a postfix scans the launcher's map for skyfallers not yet seen. For each
  * ActiveTransporterInfo they hold, it records the launch cell and tile. When
  * DropPodUtility.MakeDropPodAt later runs for that info, a prefix consumes the record and empties
  * the info's container. It then spawns a PhyDrop_PlayerPod shuttle carrying those things in place
@@ -43,9 +43,12 @@ namespace PhyDrop
             new Type[] { typeof(PlanetTile), typeof(TransportersArrivalAction) })]
         private static class Patch_TryLaunch
         {
-            private static void Postfix(CompLaunchable __instance)
+            // The launch destroys the launcher, so its map is taken before it runs.
+            private static void Prefix(CompLaunchable __instance, out Map __state) => __state = __instance.parent.Map;
+
+            private static void Postfix(CompLaunchable __instance, Map __state)
             {
-                Map map = Find.CurrentMap;
+                Map map = __state;
                 if (map == null) return;
 
                 var allThings = map.listerThings.AllThings;

@@ -112,7 +112,7 @@ namespace PhyDrop
             }
             float scaleX = Props.effectScale.x;
             FleckMaker.ThrowDustPuff(exactPosition, map, 2f * scaleX);
-            if (thingIDNumber % 5 == 0)
+            if (this.IsHashIntervalTick(5))
             {
                 float r = Props.collisionRadius;
                 Vector3 offset = new Vector3(Rand.Range(-r, r), 0, Rand.Range(-r, r)) * 0.5f;

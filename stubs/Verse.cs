@@ -242,6 +242,12 @@ namespace Verse
         }
     }
 
+    public static class Gen
+    {
+        // True every interval ticks of the thing's map, offset by its ID so things do not all fire on the same tick.
+        public static bool IsHashIntervalTick(this Thing t, int interval) => (t.Map.ticks + t.thingIDNumber) % interval == 0;
+    }
+
     public static class GenSpawn
     {
         public static Thing Spawn(ThingDef def, IntVec3 loc, Map map) => Spawn(ThingMaker.MakeThing(def), loc, map);

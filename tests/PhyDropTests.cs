@@ -112,6 +112,8 @@ public class IncidentTests : HostTest
         Slide(map, new IntVec3(10, 0, 10), new IntVec3(50, 0, 10));
         Run();
         int freeStop = Things(map).Single(t => t.def == ThingDefOf.Steel).Position.x;
+        int puffs = HostLog.Lines.Count(l => l.StartsWith("fleck DustPuff ")), sparks = HostLog.Lines.Count(l => l.StartsWith("fleck MicroSparks"));
+        Assert.InRange(sparks, puffs / 5, puffs / 5 + 1);
 
         var blocked = NewMap();
         var pawn = GenSpawn.Spawn(PawnGenerator.GeneratePawn(new PawnGenerationRequest(PawnKindDefOf.SpaceRefugee)), new IntVec3(14, 0, 10), blocked);
@@ -163,6 +165,7 @@ public class LaunchTests : HostTest
         var comp = new CompLaunchable { parent = GenSpawn.Spawn(DefDatabase<ThingDef>.GetNamed("Transporter"), new IntVec3(15, 0, 15), home) };
         var pawn = PawnGenerator.GeneratePawn(new PawnGenerationRequest(PawnKindDefOf.SpaceRefugee));
         Find.WorldPawns.AllPawns.Add(pawn);
+        Find.CurrentMap = dest;
         comp.innerContainer.TryAdd(Steel(40));
         comp.innerContainer.TryAdd(pawn);
         comp.TryLaunch(dest.Tile, new TransportersArrivalAction(new IntVec3(44, 0, 44)));
