@@ -92,8 +92,8 @@ namespace PhyDrop
         public override void ExposeData()
         {
             base.ExposeData();
-            Scribe_Values.Look<float>(ref this.angle, "incomingAngle");
-            Scribe_Values.Look<bool>(ref this.angleInitialized, "angleInitialized", false);
+            Scribe_Values.Look(ref this.angle, "incomingAngle");
+            Scribe_Values.Look(ref this.angleInitialized, "angleInitialized", false);
             // Saved deeply with this shuttle as owner, so the carried things are restored inside
             // it.
             Scribe_Deep.Look(ref this.cargo, "cargo", this);
@@ -110,7 +110,7 @@ namespace PhyDrop
             get
             {
                 Vector3 centerPos = base.Position.ToVector3ShiftedWithAltitude(AltitudeLayer.MetaOverlays);
-                float flightProgress = (float)this.ticksToImpact / (float)FlightDur;
+                float flightProgress = (float)this.ticksToImpact / FlightDur;
                 float currentDistance = flightProgress * FlightDist;
                 Vector3 flightOffset = (this.angle + 270f).FromAngleFlat() * currentDistance;
                 return centerPos + flightOffset;
@@ -172,7 +172,7 @@ namespace PhyDrop
                         tailPos, 
                         map, 
                         2.0f * scaleX, 
-                        new UnityEngine.Color(0.8f, 0.8f, 0.8f, 0.6f)
+                        new Color(0.8f, 0.8f, 0.8f, 0.6f)
                     );
                 }
 
@@ -185,7 +185,7 @@ namespace PhyDrop
                         drawPos, 
                         map, 
                         1.5f * scaleX, 
-                        new UnityEngine.Color(1f, 0.3f, 0.3f, 0.8f)
+                        new Color(1f, 0.3f, 0.3f, 0.8f)
                     );
                 }
             }
@@ -219,7 +219,7 @@ namespace PhyDrop
                     finalAngle = this.angle + 180f + textureOffset;
                 }
 
-                UnityEngine.Quaternion quat = UnityEngine.Quaternion.AngleAxis(finalAngle, UnityEngine.Vector3.up);
+                Quaternion quat = Quaternion.AngleAxis(finalAngle, Vector3.up);
                 Vector2 drawSize = this.def.graphic.drawSize;
                 Matrix4x4 matrix = Matrix4x4.TRS(drawLoc, quat, new Vector3(drawSize.x, 1f, drawSize.y));
                 Graphics.DrawMesh(mesh, matrix, mat, 0);
@@ -244,8 +244,8 @@ namespace PhyDrop
         protected override void DrawDropSpotShadow()
         {
             Vector3 dynamicDrawPos = this.DrawPos;
-            float progress = 1f - (float)this.ticksToImpact / (float)FlightDur;
-            float remainingTime = (float)this.ticksToImpact / (float)FlightDur; 
+            float progress = 1f - (float)this.ticksToImpact / FlightDur;
+            float remainingTime = (float)this.ticksToImpact / FlightDur; 
 
             float drift = remainingTime * 10f;
             float currentTime = GenLocalDate.DayPercent(base.Map);
@@ -261,10 +261,10 @@ namespace PhyDrop
 
             float baseOpacity = Mathf.Pow(progress, 0.3f);
             float transparency = Mathf.Clamp01(baseOpacity * safeNoonFactor); 
-            ShadowPropBlock.SetColor("_Color", new UnityEngine.Color(0f, 0f, 0f, transparency));
+            ShadowPropBlock.SetColor("_Color", new Color(0f, 0f, 0f, transparency));
 
             float scale = Mathf.Lerp(3.5f, 2f, progress);
-            Matrix4x4 matrix = Matrix4x4.TRS(shadowPos, UnityEngine.Quaternion.identity, new Vector3(scale, 1f, scale));
+            Matrix4x4 matrix = Matrix4x4.TRS(shadowPos, Quaternion.identity, new Vector3(scale, 1f, scale));
             
             Graphics.DrawMesh(
                 MeshPool.plane10, 
@@ -287,7 +287,7 @@ namespace PhyDrop
             // The cast below requires this def's thing class to be Projectile_SlidingShuttle.
             ThingDef projDef = Props?.projectileToSpawn ?? DefDatabase<ThingDef>.GetNamed("My_Sliding_Shuttle_Projectile");
 
-            FleckMaker.ThrowDustPuffThick(cell.ToVector3(), map, scale, UnityEngine.Color.grey);
+            FleckMaker.ThrowDustPuffThick(cell.ToVector3(), map, scale, Color.grey);
             FleckMaker.ThrowSmoke(cell.ToVector3(), map, scale * 0.8f);
             Find.CameraDriver.shaker.DoShake(shake);
             
@@ -322,7 +322,7 @@ namespace PhyDrop
             
             if (Props != null && Props.friction > 0.985f)
             {
-                targetDistance *= (Props?.bigShipSlideMultiplier ?? 1.5f); 
+                targetDistance *= Props.bigShipSlideMultiplier;
             }
             
             Vector3 targetPos = startPos + slideDir * targetDistance;
