@@ -24,13 +24,13 @@ namespace PhyDrop
             ThingDef skyfaller = config?.skyfallerToSpawn ?? 
                                  DefDatabase<ThingDef>.GetNamed("My_Incoming_Shuttle");
 
-            IntRange rSteel = config?.steelCount ?? new IntRange(30, 60);
-            int pawnNum = config?.pawnCount ?? 1;
+            IntRange steelCount = config?.steelCount ?? new IntRange(30, 60);
+            int pawnCount = config?.pawnCount ?? 1;
 
             // This is the landing cell only; the craft then slides away from it before releasing
             // the cargo.
             IntVec3 spawnCell = DropCellFinder.TradeDropSpot(map);
-            List<Thing> cargo = GenerateLoot(rSteel, pawnNum);
+            List<Thing> cargo = GenerateLoot(steelCount, pawnCount);
             
             Skyfaller_SpawningShuttle shuttle = (Skyfaller_SpawningShuttle)SkyfallerMaker.MakeSkyfaller(skyfaller);
             shuttle.AddCargo(cargo);
@@ -40,12 +40,12 @@ namespace PhyDrop
             return true;
         }
 
-        private List<Thing> GenerateLoot(IntRange rSteel, int pawnNum)
+        private List<Thing> GenerateLoot(IntRange steelCount, int pawnCount)
         {
             List<Thing> list = new List<Thing>();
             
             // A pawnCount of 0 leaves only the steel in the cargo.
-            for (int i = 0; i < pawnNum; i++)
+            for (int i = 0; i < pawnCount; i++)
             {
                 PawnKindDef kind = PawnKindDefOf.SpaceRefugee;
                 Faction faction = Find.FactionManager.FirstFactionOfDef(FactionDefOf.Ancients) ??
@@ -84,10 +84,9 @@ namespace PhyDrop
                 list.Add(pawn);
             }
 
-            ThingDef steel = ThingDefOf.Steel;
-            Thing steelStack = ThingMaker.MakeThing(steel);
+            Thing steelStack = ThingMaker.MakeThing(ThingDefOf.Steel);
             // With the default range, this is a single stack of 30 to 60 steel.
-            steelStack.stackCount = rSteel.RandomInRange;
+            steelStack.stackCount = steelCount.RandomInRange;
             list.Add(steelStack);
             
             return list;

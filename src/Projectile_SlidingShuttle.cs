@@ -57,9 +57,8 @@ namespace PhyDrop
             // Example: slideSpeed 20 gives 0.333 cells per tick. With friction 0.98, speed falls
             // below 0.03 after about 119 ticks, having covered roughly 0.333 × (1 − 0.09) / 0.02 ≈
             // 15 cells.
-            float rawSpeed = Props.slideSpeed;
             Vector3 dir = (usedTarget.CenterVector3 - origin).normalized;
-            this.velocity = dir * (rawSpeed / 60f);
+            this.velocity = dir * (Props.slideSpeed / 60f);
             this.ticksToImpact = 99999;
         }
 
