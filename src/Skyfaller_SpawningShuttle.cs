@@ -245,13 +245,13 @@ namespace PhyDrop
         {
             Vector3 dynamicDrawPos = this.DrawPos;
             float progress = 1f - (float)this.ticksToImpact / FlightDur;
-            float remainingTime = (float)this.ticksToImpact / FlightDur; 
+            float remainingFraction = (float)this.ticksToImpact / FlightDur; 
 
-            float drift = remainingTime * 10f;
+            float drift = remainingFraction * 10f;
             float currentTime = GenLocalDate.DayPercent(base.Map);
-            float renderDayTime = (currentTime - 0.5f) * 4f;  
-            float normalY = -1.5f;
-            Vector3 sunDirection = new Vector3(renderDayTime, 0f, normalY);
+            float sunX = (currentTime - 0.5f) * 4f;  
+            float sunZ = -1.5f;
+            Vector3 sunDirection = new Vector3(sunX, 0f, sunZ);
             Vector3 shadowOffset = sunDirection * drift;
             Vector3 shadowPos = dynamicDrawPos + shadowOffset;
             shadowPos.y = Altitudes.AltitudeFor((AltitudeLayer)13);
